@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+
+
+namespace NavisWorks23
+{
+using Autodesk.Revit.DB;
+
+    public class LayerGroupTree : GroupTree 
+    {
+        // Since we are not really walking the hierarchy we have to hard code the mapping down to element type
+        // Note: Although families are stored uniquely for each family type, there is only one layer exported as a common child
+        //       containing internal elements for all families types that share a family. 
+        private System.Collections.Generic.SortedDictionary<string, GroupNode> m_categories;
+        /// <summary>
+        /// Families are keyed separately from types. As the note above says, only one layer is
+        /// exported per family, shared by all its types.
+        /// </summary>
+        private System.Collections.Generic.SortedDictionary<string, GroupNode> m_families;
+        private System.Collections.Generic.SortedDictionary<string, GroupNode> m_types;
+
+        private Document m_doc;
+
+        public LayerGroupTree(Element element, Document doc)
+            : base(element, GroupTreeType.kGroupTreeTypeLayer)
+        {
+            // This flag is set only once every field is assigned. If a collection allocation
+            // throws, the finally block releases the base tree so the half-built object leaves
+            // nothing behind.
+            bool disposeFlag = false;
+            try
+            {
+                m_categories = new System.Collections.Generic.SortedDictionary<string, GroupNode>();
+                m_families = new System.Collections.Generic.SortedDictionary<string, GroupNode>();
+                m_types = new System.Collections.Generic.SortedDictionary<string, GroupNode>();
+                m_doc = doc;
+                disposeFlag = true;
+            }
+            finally
+            {
+                if (!disposeFlag) base.Dispose(true);
+            }
+        }
+
+        /// <summary>
+        /// Children are released types first, then families, then categories, before the base tree.
+        /// Each map is set to null so a repeated Dispose skips it.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    if (m_types != null)
+                    {
+                        foreach(var pair in m_types)
+                        {
+                            GroupNode groupNode = pair.Value;
+                            if (groupNode != null)
+                            {
+                                groupNode.Dispose();
+                            }
+                        }
+                        // SortedDictionary is not IDisposable, so this check never succeeds and
+                        // the map is simply dropped by the null assignment.
+                        if (m_types is IDisposable) ((IDisposable)m_types).Dispose();
+                        m_types = null;
+                    }
+                    if (m_families != null)
+                    {
+                        foreach (var pair in m_families)
+                        {
+                            GroupNode groupNode = pair.Value;
+                            if (groupNode != null)
+                            {
+                                groupNode.Dispose();
+                            }
+                        }
+                        if (m_families is IDisposable) ((IDisposable)m_families).Dispose();
+                        m_families = null;
+                    }
+                    if (m_categories != null)
+                    {
+                        foreach (var pair in m_categories)
+                        {
+                            GroupNode groupNode = pair.Value;
+                            if (groupNode != null)
+                            {
+                                groupNode.Dispose();
+                            }
+                        }
+                        if (m_categories is IDisposable) ((IDisposable)m_categories).Dispose();
+                        m_categories = null;
+                    }
+                }
+                finally
+                {
+                    // In finally so the base tree is released even if a child's Dispose throws.
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                // The finalizer path disposes managed children too, the same as the explicit path.
+                try
+                {
+                    if (m_types != null)
+                    {
+                        foreach (var pair in m_types)
+                        {
+                            GroupNode groupNode = pair.Value;
+                            if (groupNode != null)
+                            {
+                                groupNode.Dispose();
+                            }
+                        }
+                        if (m_types is IDisposable) ((IDisposable)m_types).Dispose();
+                        m_types = null;
+                    }
+                    if (m_families != null)
+                    {
+                        foreach (var pair in m_families)
+                        {
+                            GroupNode groupNode = pair.Value;
+                            if (groupNode != null)
+                            {
+                                groupNode.Dispose();
+                            }
+                        }
+                        if (m_families is IDisposable) ((IDisposable)m_families).Dispose();
+                        m_families = null;
+                    }
+                    if (m_categories != null)
+                    {
+                        foreach (var pair in m_categories)
+                        {
+                            GroupNode groupNode = pair.Value;
+                            if (groupNode != null)
+                            {
+                                groupNode.Dispose();
+                            }
+                        }
+                        if (m_categories is IDisposable) ((IDisposable)m_categories).Dispose();
+                        m_categories = null;
+                    }
+                }
+                finally
+                {
+                    base.Dispose(false);
+                }
+            }
+        }
+    }
+}
