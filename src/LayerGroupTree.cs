@@ -43,6 +43,35 @@ using Autodesk.Revit.DB;
         }
 
         /// <summary>
+        /// Puts the element's node under its category, family and type nodes, each made the first
+        /// time it is met. An element without a type stands directly under its category.
+        /// </summary>
+        public void AddElementNode(Element element, GroupNode node)
+        {
+            GroupNode Child(SortedDictionary<string, GroupNode> map, string key, string name, GroupNode parent)
+            {
+                GroupNode child;
+                if (!map.TryGetValue(key, out child))
+                {
+                    child = new GroupNode(name, false);
+                    parent.AddNode(child);
+                    map.Add(key, child);
+                }
+                return child;
+            }
+            string category = element.Category != null ? element.Category.Name : "";
+            GroupNode group = Child(m_categories, category, category, Node());
+            ElementType type = m_doc.GetElement(element.GetTypeId()) as ElementType;
+            if (type != null)
+            {
+                string family = category + ":" + type.FamilyName;
+                group = Child(m_families, family, type.FamilyName, group);
+                group = Child(m_types, family + ":" + type.Name, type.Name, group);
+            }
+            group.AddNode(node);
+        }
+
+        /// <summary>
         /// Children are released types first, then families, then categories, before the base tree.
         /// Each map is set to null so a repeated Dispose skips it.
         /// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 
@@ -13,15 +14,12 @@ using ElementSet = Autodesk.Revit.DB.ElementSet;
     using Autodesk.Revit.DB;
 
 
-    using Conversion = Conversion_Rvt2Nwd;
     using Autodesk.Revit.DB.Architecture;
     using Autodesk.Revit.DB.Structure;
-    using Plane = Autodesk.Navisworks.Api.Plane;
     using Autodesk.Revit.ApplicationServices;
 
-    using API_MaterialAsset = LcNwcMaterialAsset;
-    using API_Material = LcNwcMaterial;
     using API_PropertyAttribute = LcNwcPropertyAttribute;
+    using Result = Autodesk.Revit.UI.Result;
 
     public abstract class LcIRevitBase
     {
@@ -180,6 +178,222 @@ using ElementSet = Autodesk.Revit.DB.ElementSet;
             if (m_linked_docs_level_groups is IDisposable) ((IDisposable)m_linked_docs_level_groups).Dispose();
 
             NativeModule.ReleaseWorkingData();
+        }
+
+        /// <summary>
+        /// Walks the elements of the export's scope into a new scene and writes it to m_filename.
+        /// Linked documents are walked after the host's, each with its own levels under a group.
+        /// </summary>
+        protected unsafe Result ExportScene(RevitProgress progress, ref string message)
+        {
+            if (!LcAdaptationGlobals.yr)
+            {
+                Module1.LiNwcApiInitialise();
+                LcAdaptationGlobals.yr = true;
+            }
+            m_pGroups = new List<GroupTree>();
+            m_level_to_group = new Dictionary<ElementId, LayerGroupTree>();
+            m_linked_docs_level_groups = new Dictionary<ElementId, Dictionary<ElementId, LayerGroupTree>>();
+            m_owning_obj = new ElementMap<OwnerState>();
+            m_scene = LcNwcScene.Create();
+            try
+            {
+                string created_view_name = null;
+                SetConvertedView(ref created_view_name);
+                progress.SetProgressLabel("Exporting elements");
+                var links = new List<RevitLinkInstance>();
+                if (!WalkElements(GetElementSet(m_document), m_document, m_level_to_group, links, progress))
+                {
+                    return Result.Cancelled;
+                }
+                AddLayers(m_level_to_group, m_document, null);
+                foreach (RevitLinkInstance link in links)
+                {
+                    Document linkDoc = link.GetLinkDocument();
+                    if (linkDoc == null)
+                    {
+                        continue;
+                    }
+                    var levels = new Dictionary<ElementId, LayerGroupTree>();
+                    m_linked_docs_level_groups.Add(link.Id, levels);
+                    var linkGroup = new GroupTree(link, GroupTreeType.kGroupTreeTypeGroup);
+                    m_pGroups.Add(linkGroup);
+                    if (!WalkElements(GetElementSet(linkDoc), linkDoc, levels, new List<RevitLinkInstance>(), progress))
+                    {
+                        return Result.Cancelled;
+                    }
+                    AddLayers(levels, linkDoc, linkGroup.Node());
+                    LcNwcScene.AddNode(m_scene, linkGroup.Node());
+                }
+                progress.SetProgressLabel("Writing file");
+                TimingReporter.Start("Writing " + m_filename);
+                LcNwcScene.WriteCache(m_scene, m_filename);
+                TimingReporter.Stop();
+                string statistics = GetSceneStatisticsInfo();
+                if (!String.IsNullOrEmpty(statistics))
+                {
+                    message += statistics;
+                }
+                return Result.Succeeded;
+            }
+            finally
+            {
+                if (m_converted_view_was_created && m_converted_view != null)
+                {
+                    using (var transaction = new Transaction(m_document, "Delete export view"))
+                    {
+                        transaction.Start();
+                        m_document.Delete(m_converted_view.Id);
+                        transaction.Commit();
+                    }
+                }
+                LcNwcScene.Destroy(m_scene);
+                m_scene = null;
+                CleanUpWorking();
+            }
+        }
+
+        /// <summary>
+        /// Stair ownership is recorded before any element is placed, so that a run, landing or
+        /// support finds its stair wherever it comes in the set. Links are handed back to the
+        /// caller. False when the export is to stop.
+        /// </summary>
+        private unsafe bool WalkElements(ElementSet elements, Document doc,
+          Dictionary<ElementId, LayerGroupTree> levels, List<RevitLinkInstance> links, RevitProgress progress)
+        {
+            var walked = new List<Element>();
+            var stairGroups = new Dictionary<ElementId, GroupTree>();
+            foreach (Element element in elements)
+            {
+                if (element is RevitLinkInstance link)
+                {
+                    links.Add(link);
+                }
+                else if (element.Category != null && element.Category.CategoryType == CategoryType.Model)
+                {
+                    walked.Add(element);
+                    if (element is Stairs stairs)
+                    {
+                        var stairGroup = new GroupTree(stairs, GroupTreeType.kGroupTreeTypeGroup);
+                        m_pGroups.Add(stairGroup);
+                        stairGroups.Add(stairs.Id, stairGroup);
+                        BuildStairMappings(stairs, doc, stairGroup);
+                    }
+                }
+            }
+            for (int i = 0; i < walked.Count; i++)
+            {
+                if (!progress.GetKeepGoing())
+                {
+                    return false;
+                }
+                progress.SetPercentDone(100 * i / walked.Count);
+                Element element = walked[i];
+                GroupTree stairGroup;
+                GroupNode node = stairGroups.TryGetValue(element.Id, out stairGroup) ? stairGroup.Node() : new GroupNode(element.Name, false);
+                AddProperties(element, doc, node);
+                OwnerState owner;
+                if (m_owning_obj.TryGetValue(element.Id, doc, out owner) && owner.ShouldBeParentedTo())
+                {
+                    owner.Owner().Node().AddNode(node);
+                }
+                else
+                {
+                    LayerGroupTree layer;
+                    if (!levels.TryGetValue(element.LevelId, out layer))
+                    {
+                        layer = new LayerGroupTree(doc.GetElement(element.LevelId), doc);
+                        levels.Add(element.LevelId, layer);
+                    }
+                    layer.AddElementNode(element, node);
+                }
+                if (stairGroup == null)
+                {
+                    node.Dispose();
+                }
+            }
+            return progress.GetKeepGoing();
+        }
+
+        // The layers join the scene, or the link's group, in order of elevation
+        private unsafe void AddLayers(Dictionary<ElementId, LayerGroupTree> levels, Document doc, GroupNode parent)
+        {
+            var ordered = new List<LevelNode>();
+            foreach (var pair in levels)
+            {
+                var levelNode = new LevelNode(pair.Value.Node());
+                Level level = doc.GetElement(pair.Key) as Level;
+                if (level != null)
+                {
+                    levelNode.elevation = level.Elevation;
+                }
+                ordered.Add(levelNode);
+            }
+            ordered.Sort(LevelNode.OrderByElevation);
+            foreach (LevelNode levelNode in ordered)
+            {
+                if (parent != null)
+                {
+                    parent.AddNode(levelNode.node);
+                }
+                else
+                {
+                    LcNwcScene.AddNode(m_scene, levelNode.node);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The element's parameters, with its Id, go on its node; project parameters, URLs and the
+        /// structural values of its first material each get an attribute of their own.
+        /// </summary>
+        private unsafe void AddProperties(Element element, Document doc, GroupNode node)
+        {
+            using (var props = new NwProperties(element))
+            {
+                props.AddElemId(new ElementItem(element.Id, doc));
+                var ids = props.GetElemIds().Select(item =>
+                  new NamedData("Id", "LcRevitData_ElementId", LcNwcData.Create(NativeModule.ElementIdValue(item.m_id)))).ToList();
+                var urls = props.GetURLs().Select(url =>
+                  new NamedData(url.m_name, "LcRevitData_URL", LcNwcData.Create(url.m_url))).ToList();
+                AddAttribute(node, "Element", "LcRevitData_Element", props.GetProperties().Where(nd => !nd.m_custom).Concat(ids));
+                AddAttribute(node, "Project Parameters", "LcRevitData_Custom", props.GetProperties().Where(nd => nd.m_custom));
+                AddAttribute(node, "Hyperlinks", "LcRevitData_Hyperlinks", urls);
+                foreach (NamedData nd in ids.Concat(urls))
+                {
+                    nd.Dispose();
+                }
+            }
+            Material material = element.GetMaterialIds(false).Select(doc.GetElement).OfType<Material>().FirstOrDefault();
+            if (material != null)
+            {
+                API_PropertyAttribute* attribute = API_PropertyAttribute.Create("Material", "LcRevitData_Material");
+                LcNwcData* name = LcNwcData.Create(material.Name);
+                API_PropertyAttribute.AddProperty(attribute, "Name", "LcRevitData_MaterialName", name);
+                LcNwcData.Destroy(name);
+                new MaterialParamsSpecific(material, attribute).ProcessMaterial();
+                node.AddAttribute(attribute);
+                API_PropertyAttribute.Destroy(attribute);
+            }
+        }
+
+        // An attribute with no properties is left out
+        private static unsafe void AddAttribute(GroupNode node, string name, string internalName, IEnumerable<NamedData> properties)
+        {
+            API_PropertyAttribute* attribute = null;
+            foreach (NamedData nd in properties)
+            {
+                if (attribute == null)
+                {
+                    attribute = API_PropertyAttribute.Create(name, internalName);
+                }
+                API_PropertyAttribute.AddProperty(attribute, nd.m_public_name, nd.m_internal_name, nd.m_data);
+            }
+            if (attribute != null)
+            {
+                node.AddAttribute(attribute);
+                API_PropertyAttribute.Destroy(attribute);
+            }
         }
 
         /// <summary>

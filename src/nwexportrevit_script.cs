@@ -121,6 +121,38 @@ namespace NavisWorks23
 
         private bool m_serverGoing;
 
+        /// <summary>
+        /// With a GUI the dialog is built and shown on the calling thread, which then runs it with
+        /// RunStatusForm. Without one, the keep-going flag is kept here.
+        /// </summary>
+        public RevitExportProgress(string filename, bool guiAvailable)
+        {
+            m_guiAvailable = guiAvailable;
+            if (!guiAvailable)
+            {
+                m_serverGoing = true;
+                return;
+            }
+            m_status_form = new ProgressForm();
+            m_filename_label = new System.Windows.Forms.Label();
+            m_filename_label.Text = filename;
+            m_filename_label.SetBounds(12, 12, 360, 20);
+            m_status = new ProgressLabel();
+            m_status.Label().SetBounds(12, 40, 360, 20);
+            m_progressbar = new StautsProgressBar();
+            m_progressbar.Bar().SetBounds(12, 68, 360, 20);
+            m_cancelbutton = new System.Windows.Forms.Button();
+            m_cancelbutton.Text = "Cancel";
+            m_cancelbutton.SetBounds(297, 100, 75, 25);
+            m_cancelbutton.Click += CancelPressed;
+            Form dialog = m_status_form.Dialog();
+            dialog.ClientSize = new System.Drawing.Size(384, 137);
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.Controls.AddRange(new Control[] { m_filename_label, m_status.Label(), m_progressbar.Bar(), m_cancelbutton });
+            SetProgressForm("Exporting " + System.IO.Path.GetFileName(filename));
+            dialog.Show();
+        }
+
         private void DisposeStatusForm()
         {
             if (m_status_form != null)
@@ -171,6 +203,17 @@ namespace NavisWorks23
         }
 
         public unsafe override void BeginSubOp(float percent, char* msg) { }
+
+        // Runs the dialog's message loop on this thread until the dialog closes
+        internal void RunStatusForm()
+        {
+            Application.Run(m_status_form.Dialog());
+        }
+
+        public override void SetPercentDone(int percent)
+        {
+            SetProgressBar(percent);
+        }
 
         public override void EndSubOp() { }
 
