@@ -73,11 +73,11 @@ namespace Example
                 Value("Concrete Compression", BuiltInParameter.PHY_MATERIAL_PARAM_CONCRETE_COMPRESSION, 4.0));
 
             ElementType wallType = Type("Basic Wall", "Generic - 200mm", BuiltInCategory.OST_Walls);
+            Model(new Element(Document) { Name = "Wall B", TypeId = wallType.Id }, BuiltInCategory.OST_Walls, level2, new Parameter(area, 180.0));
             Element wall = Model(new Element(Document) { Name = "Wall A", TypeId = wallType.Id }, BuiltInCategory.OST_Walls, level1,
                 new Parameter(fireRating, "1 hr"), new Parameter(mark, "W1"), new Parameter(url, "https://example.com/walls/generic"),
                 new Parameter(area, 240.0), new Parameter(volume, 160.0));
             wall.MaterialIds.Add(concrete.Id);
-            Model(new Element(Document) { Name = "Wall B", TypeId = wallType.Id }, BuiltInCategory.OST_Walls, level2, new Parameter(area, 180.0));
             Model(new FamilyInstance(Document) { Name = "Door D1", Host = wall, TypeId = Type("Single-Flush", "0915 x 2134mm", BuiltInCategory.OST_Doors).Id },
                 BuiltInCategory.OST_Doors, level1, new Parameter(mark, "D1"));
             Model(new FamilyInstance(Document) { Name = "Column C1", StructuralType = StructuralType.Column,

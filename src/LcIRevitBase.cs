@@ -218,6 +218,7 @@ using ElementSet = Autodesk.Revit.DB.ElementSet;
                     m_linked_docs_level_groups.Add(link.Id, levels);
                     var linkGroup = new GroupTree(link, GroupTreeType.kGroupTreeTypeGroup);
                     m_pGroups.Add(linkGroup);
+                    // Links inside a link are not followed.
                     if (!WalkElements(GetElementSet(linkDoc), linkDoc, levels, new List<RevitLinkInstance>(), progress))
                     {
                         return Result.Cancelled;

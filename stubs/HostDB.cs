@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         INVALID = -1, OST_Walls = -2000011, OST_Doors = -2000023, OST_Levels = -2000240, OST_Stairs = -2000120,
         OST_StairsRuns = -2000123, OST_StairsLandings = -2000124, OST_StairsSupports = -2000125,
         OST_StairsRailing = -2000126, OST_StructuralColumns = -2001330, OST_Mass = -2003400,
-        OST_Materials = -2000700, OST_RvtLinks = -2001352, OST_Views = -2000279
+        OST_Materials = -2000700, OST_RvtLinks = -2001352
     }
 
     public enum BuiltInParameter
@@ -388,8 +388,6 @@ namespace Autodesk.Revit.DB
             m_elements.Add(element);
             return true;
         }
-        public int Size => m_elements.Count;
-        public bool IsEmpty => m_elements.Count == 0;
         public IEnumerator GetEnumerator() => m_elements.GetEnumerator();
     }
 

@@ -12,18 +12,13 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class ExecutedEventArgs : EventArgs
-    {
-        public ExecutedEventArgs(Document activeDocument) { ActiveDocument = activeDocument; }
-        public Document ActiveDocument { get; }
-    }
+    public class ExecutedEventArgs : EventArgs { }
 
     public class CanExecuteEventArgs : EventArgs
     {
@@ -109,7 +104,7 @@ namespace Autodesk.Revit.UI
             var canExecute = new CanExecuteEventArgs();
             CanExecute?.Invoke(sender, canExecute);
             if (canExecute.CanExecute)
-                Executed?.Invoke(sender, new ExecutedEventArgs(sender.ActiveUIDocument?.Document));
+                Executed?.Invoke(sender, new ExecutedEventArgs());
         }
     }
 
