@@ -5,7 +5,7 @@ namespace NavisWorks23
     internal partial class MaterialParamsSpecific
     {
         // Built-in parameter holding the structural class of the material
-        private const BuiltInParameter StructuralClassParameter = (BuiltInParameter)(-1150464);
+        private const BuiltInParameter StructuralClassParameter = BuiltInParameter.PHY_MATERIAL_PARAM_CLASS;
 
         private Element m_revitMat;
         private unsafe LcNwcPropertyAttribute* m_props;
