@@ -27,18 +27,18 @@ using Autodesk.Revit.DB;
             // This flag is set only once every field is assigned. If a collection allocation
             // throws, the finally block releases the base tree so the half-built object leaves
             // nothing behind.
-            bool disposeFlag = false;
+            bool constructed = false;
             try
             {
                 m_categories = new System.Collections.Generic.SortedDictionary<string, GroupNode>();
                 m_families = new System.Collections.Generic.SortedDictionary<string, GroupNode>();
                 m_types = new System.Collections.Generic.SortedDictionary<string, GroupNode>();
                 m_doc = doc;
-                disposeFlag = true;
+                constructed = true;
             }
             finally
             {
-                if (!disposeFlag) base.Dispose(true);
+                if (!constructed) base.Dispose(true);
             }
         }
 
@@ -91,9 +91,6 @@ using Autodesk.Revit.DB;
                                 groupNode.Dispose();
                             }
                         }
-                        // SortedDictionary is not IDisposable, so this check never succeeds and
-                        // the map is simply dropped by the null assignment.
-                        if (m_types is IDisposable) ((IDisposable)m_types).Dispose();
                         m_types = null;
                     }
                     if (m_families != null)
@@ -106,7 +103,6 @@ using Autodesk.Revit.DB;
                                 groupNode.Dispose();
                             }
                         }
-                        if (m_families is IDisposable) ((IDisposable)m_families).Dispose();
                         m_families = null;
                     }
                     if (m_categories != null)
@@ -119,7 +115,6 @@ using Autodesk.Revit.DB;
                                 groupNode.Dispose();
                             }
                         }
-                        if (m_categories is IDisposable) ((IDisposable)m_categories).Dispose();
                         m_categories = null;
                     }
                 }
@@ -144,7 +139,6 @@ using Autodesk.Revit.DB;
                                 groupNode.Dispose();
                             }
                         }
-                        if (m_types is IDisposable) ((IDisposable)m_types).Dispose();
                         m_types = null;
                     }
                     if (m_families != null)
@@ -157,7 +151,6 @@ using Autodesk.Revit.DB;
                                 groupNode.Dispose();
                             }
                         }
-                        if (m_families is IDisposable) ((IDisposable)m_families).Dispose();
                         m_families = null;
                     }
                     if (m_categories != null)
@@ -170,7 +163,6 @@ using Autodesk.Revit.DB;
                                 groupNode.Dispose();
                             }
                         }
-                        if (m_categories is IDisposable) ((IDisposable)m_categories).Dispose();
                         m_categories = null;
                     }
                 }

@@ -143,8 +143,6 @@ using ElementSet = Autodesk.Revit.DB.ElementSet;
                     }
                 }
                 m_pGroups.Clear();
-                if (m_pGroups is IDisposable) ((IDisposable)m_pGroups).Dispose();
-
             }
             foreach (var pair in m_level_to_group)
             {
@@ -156,7 +154,6 @@ using ElementSet = Autodesk.Revit.DB.ElementSet;
             }
 
             m_level_to_group.Clear();
-            if (m_level_to_group is IDisposable) ((IDisposable)m_level_to_group).Dispose();
 
             foreach (var pair in m_linked_docs_level_groups)
             {
@@ -171,10 +168,8 @@ using ElementSet = Autodesk.Revit.DB.ElementSet;
                     }
                 }
                 level_to_group.Clear();
-                if (level_to_group is IDisposable) ((IDisposable)level_to_group).Dispose();
             }
             m_linked_docs_level_groups.Clear();
-            if (m_linked_docs_level_groups is IDisposable) ((IDisposable)m_linked_docs_level_groups).Dispose();
 
             NativeModule.ReleaseWorkingData();
         }
