@@ -3,7 +3,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,7 +33,7 @@ namespace NavisWorks23
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -55,7 +54,7 @@ namespace NavisWorks23
     [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
     public partial class LcActivateSwitchBack : Autodesk.Revit.UI.IExternalCommand, IDisposable
     {
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -84,17 +83,10 @@ namespace NavisWorks23
         {
             // The number is formatted in decimal with the current culture and appended to a fixed
             // prefix. GetName returns the same text on every call.
-            var a = 0x7EA.ToString();
-            var b = String.Concat(new string[]
-            {
-                "Navisworks SwitchBack ",
-                a
-            });
-            GC.KeepAlive(this);
-            return b;
+            return "Navisworks SwitchBack " + 0x7EA;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 
@@ -167,39 +159,33 @@ namespace NavisWorks23
 
         public override void SetProgressLabel(string str)
         {
-            ProgressLabel progressLabel = m_status;
             // Label updates are dropped once the form is gone, so late progress calls after
             // closing do nothing.
-            if (progressLabel != null && m_status_form != null)
+            if (m_status != null && m_status_form != null)
             {
-                progressLabel.SetText(str);
-                GC.KeepAlive(this);
-                return;
+                m_status.SetText(str);
             }
         }
 
-        public override void SetKeepGoing([MarshalAs(UnmanagedType.U1)] bool going)
+        public override void SetKeepGoing(bool going)
         {
             // With a GUI, only the form copy is written. If the form is null at that moment, the
             // value is lost.
             if (!m_guiAvailable)
                 m_serverGoing = going;
-            ProgressForm progressForm = m_status_form;
-            if (progressForm != null)
-                progressForm.m_keep_going = going;
+            if (m_status_form != null)
+                m_status_form.m_keep_going = going;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool GetKeepGoing()
         {
             // Without a GUI, the flag lives in m_serverGoing. With a GUI it lives on the form, and
             // a missing form reads as "stop".
             if (!m_guiAvailable)
                 return m_serverGoing;
-            ProgressForm progressForm = m_status_form;
-            if (progressForm == null)
+            if (m_status_form == null)
                 return false;
-            return progressForm.m_keep_going;
+            return m_status_form.m_keep_going;
         }
 
         public unsafe override void BeginSubOp(float percent, char* msg) { }
@@ -219,24 +205,18 @@ namespace NavisWorks23
 
         private void SetProgressForm(string str)
         {
-            var a = m_status_form;
-            if (a != null)
+            if (m_status_form != null)
             {
-                a.SetText(str);
-                GC.KeepAlive(this);
-                return;
+                m_status_form.SetText(str);
             }
         }
 
         private void SetProgressBar(int ival)
         {
-            var a = m_progressbar;
             // Bar updates are likewise ignored when no form exists.
-            if (a != null && m_status_form != null)
+            if (m_progressbar != null && m_status_form != null)
             {
-                a.SetValue(ival);
-                GC.KeepAlive(this);
-                return;
+                m_progressbar.SetValue(ival);
             }
         }
 
@@ -244,25 +224,21 @@ namespace NavisWorks23
         {
             // The flag becomes the negation of atg, so a false result leaves the export running
             // and a true one asks it to stop.
-            var flag = !LcAdaptationGlobals.atg();
-            m_status_form.m_keep_going = flag;
+            m_status_form.m_keep_going = !LcAdaptationGlobals.atg();
         }
 
         private void CloseStatusForm()
         {
-            var a = m_status_form;
-            if (a != null)
+            if (m_status_form != null)
             {
                 // Clear m_keep_going before closing, or OnClosing would veto this close and the
                 // dialog would stay up.
-                a.m_keep_going = false;
+                m_status_form.m_keep_going = false;
                 m_status_form.Close();
-                GC.KeepAlive(this);
-                return;
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Both paths only close the dialog. They differ in name only.
             if (disposing)
@@ -275,8 +251,6 @@ namespace NavisWorks23
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            // Keeps this instance reachable until SuppressFinalize has run.
-            GC.KeepAlive(this);
         }
     }
 
@@ -309,14 +283,12 @@ namespace NavisWorks23
             else
             {
                 this.m_bar.Value = val;
-                GC.KeepAlive(this);
             }
         }
 
         private void SetValueDirect(int val)
         {
             this.m_bar.Value = val;
-            GC.KeepAlive(this);
         }
     }
 
@@ -349,14 +321,12 @@ namespace NavisWorks23
             else
             {
                 this.m_label.Text = str;
-                GC.KeepAlive(this);
             }
         }
 
         private void SetTextDirect(string str)
         {
             this.m_label.Text = str;
-            GC.KeepAlive(this);
         }
     }
 
@@ -376,7 +346,6 @@ namespace NavisWorks23
             // The handler is attached before the form can be shown, so every user close passes
             // through OnClosing.
             this.m_form.Closing += OnClosing;
-            GC.KeepAlive(this);
         }
 
         public Form Dialog()
@@ -396,7 +365,6 @@ namespace NavisWorks23
             else
             {
                 this.m_form.Text = str;
-                GC.KeepAlive(this);
             }
         }
 
@@ -413,7 +381,6 @@ namespace NavisWorks23
             else
             {
                 this.m_form.Close();
-                GC.KeepAlive(this);
             }
         }
 
@@ -435,19 +402,16 @@ namespace NavisWorks23
                 }
                 e.Cancel = true;
             }
-            GC.KeepAlive(this);
         }
 
         private void SetTextDirect(string str)
         {
             this.m_form.Text = str;
-            GC.KeepAlive(this);
         }
 
         private void DoClose()
         {
             this.m_form.Close();
-            GC.KeepAlive(this);
         }
     }
 }
@@ -476,12 +440,9 @@ namespace ModuleLoading
     {
         protected ModuleLoadExceptionHandlerException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
         {
-            var b = typeof(Exception);
             // This key must match the one written in GetObjectData, or the nested exception comes
             // back null after deserialization.
-            var str = "NestedException";
-            NestedException = (Exception)info.GetValue(str, b);
-            GC.KeepAlive(this);
+            NestedException = (Exception)info.GetValue("NestedException", typeof(Exception));
         }
 
         public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException) : base(message, innerException)
@@ -495,26 +456,18 @@ namespace ModuleLoading
         public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
         {
             base.GetObjectData(info, context);
-            var b = typeof(Exception);
             // This must stay in step with the key read in the serialization constructor.
-            var str = "NestedException";
-            var nestedException = NestedException;
-            info.AddValue(str, nestedException, b);
-            GC.KeepAlive(this);
+            info.AddValue("NestedException", NestedException, typeof(Exception));
         }
 
         public override string ToString()
         {
-            var array = new object[4];
-            array[0] = GetType();
             // A null message, inner exception or nested exception is shown as an empty section
             // rather than failing the format.
-            array[1] = (Message ?? string.Empty);
-            array[2] = (InnerException != null ? InnerException.ToString() : string.Empty);
-            array[3] = (NestedException != null ? NestedException.ToString() : string.Empty);
-            var str = string.Format("\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n", array);
-            GC.KeepAlive(this);
-            return str;
+            return string.Format(formatString, GetType(),
+                Message ?? string.Empty,
+                InnerException != null ? InnerException.ToString() : string.Empty,
+                NestedException != null ? NestedException.ToString() : string.Empty);
         }
 
         private const string formatString = "\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n";
@@ -525,14 +478,13 @@ namespace ModuleLoading
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            var flag = false;
+            var lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
-                // The ref flag tells the finally block whether the lock was actually taken, so
+                // lockTaken tells the finally block whether the lock was actually taken, so
                 // Exit is never called on a lock that was not acquired.
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // The delegate is prepared before it is stored, so it is ready to run during
                 // unload.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -540,7 +492,7 @@ namespace ModuleLoading
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -561,12 +513,11 @@ namespace ModuleLoading
         [SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            var flag = false;
+            var lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // A Stack enumerates newest first, so handlers run in reverse order of
                 // registration. A handler that calls AddHandler on this thread would change the
                 // stack mid-enumeration, and the enumerator would throw, since the Monitor is
@@ -578,7 +529,7 @@ namespace ModuleLoading
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
