@@ -35,8 +35,8 @@ namespace NavisWorks23
                 // document.
                 var elements = new ElementSet();
                 // The name has no extension; the extension is chosen later from the options.
-                var optionsName = Path.Combine(folder, name);
-                ui.Export(document, options, elements, ref exceptionMessage, optionsName, false);
+                var filename = Path.Combine(folder, name);
+                ui.Export(document, options, elements, ref exceptionMessage, filename, false);
             }
         }
 
@@ -63,8 +63,8 @@ namespace NavisWorks23
                     return false;
 
                 // A view id that does not resolve in this document fails validation.
-                var eViewId = document.GetElement(options.ViewId);
-                if (eViewId == null)
+                var view = document.GetElement(options.ViewId);
+                if (view == null)
                     return false;
             }
 
@@ -78,8 +78,7 @@ namespace NavisWorks23
         public virtual string GetDescription()
         {
             // The same number is used in GetName, so both must change together.
-            var strNavisworks = 2026.ToString();
-            return "Autodesk Navisworks Exporters " + strNavisworks;
+            return "Autodesk Navisworks Exporters " + 2026;
         }
 
         /// <summary>
@@ -88,8 +87,7 @@ namespace NavisWorks23
         /// <returns> A string with the add-in's non-localized user visible name. </returns>
         public virtual string GetName()
         {
-            var strNavisworks = 2026.ToString();
-            return "Navisworks " + strNavisworks;
+            return "Navisworks " + 2026;
         }
 
         /// <summary>
@@ -100,8 +98,7 @@ namespace NavisWorks23
         {
             // Fixed identifier for this server within the export service. Changing it registers a
             // different server.
-            var id = new System.Guid("68E1934C-EC3B-410C-8C82-434F0CF25446");
-            return id;
+            return new Guid("68E1934C-EC3B-410C-8C82-434F0CF25446");
         }
 
         /// <summary>

@@ -27,10 +27,10 @@ namespace NavisWorks23
 			// UIApplication, giving null if it is not one.
 			using (var ui = new LcRevitUIExport())
 			{
-				var uIApplication = sender as Autodesk.Revit.UI.UIApplication;
+				var uiApp = sender as UIApplication;
 				string exceptionMessage = null;
 				var elements = new ElementSet();
-				ui.Execute(uIApplication, ref exceptionMessage, elements, null);
+				ui.Execute(uiApp, ref exceptionMessage, elements, null);
 			}
 		}
 

@@ -80,7 +80,7 @@ using API_PropertyAttribute = LcNwcPropertyAttribute;
             m_common_data = new System.Collections.Generic.SortedDictionary<string,
               System.Collections.Generic.List<NamedData>>();
             m_type_id = element.GetTypeId();
-            m_isTypeObj = element as ElementType != null;
+            m_isTypeObj = element is ElementType;
             resolved = false;
             var doc = element.Document;
             InitCustomParams(doc);
